@@ -1,0 +1,56 @@
+/*
+ * The host's part: fills ObjectDB, loads the plug-in as BepInEx does, then mines the stand-in
+ * game's rocks and prints what each dropped. The first argument is the number of hits (100).
+ * Settings come from BepInEx/config/dalsalix.herecomesthevein.cfg under the working directory.
+ */
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using HereComesTheVein;
+using UnityEngine;
+
+int hits = args.Length > 0 && int.TryParse(args[0], out int given) ? given : 100;
+
+ObjectDB objectDB = new GameObject("_GameMain").AddComponent<ObjectDB>();
+foreach (string item in new[] { "CopperOre", "IronOre", "Stone", "SurtlingCore", "Coal", "TinOre", "Obsidian" })
+{
+    objectDB.m_items.Add(new GameObject(item));
+}
+
+HereComesTheVeinPlugin plugin = new GameObject("BepInEx_Manager").AddComponent<HereComesTheVeinPlugin>();
+
+MineRock rock = new GameObject("rock3_copper(Clone)").AddComponent<MineRock>();
+rock.m_dropItems = Table("CopperOre", "Stone");
+for (int i = 0; i < hits; i++)
+{
+    rock.RPC_Hit(0L, new HitData(), 0);
+}
+
+MineRock5 area = new GameObject("rock4_copper(Clone)").AddComponent<MineRock5>();
+area.m_dropItems = Table("CopperOre", "Stone");
+for (int i = 0; i < hits; i++)
+{
+    area.DamageArea(i, new HitData());
+}
+
+// A table outside any rock, as other game code asks for drops.
+List<GameObject> outside = Table("CopperOre", "Stone").GetDropList();
+
+Print($"MineRock, {hits} hits", rock.Dropped);
+Print($"MineRock5, {hits} areas", area.Dropped);
+Print("Table outside any rock", outside);
+
+UnityEngine.Object.Destroy(plugin);
+rock.Dropped.Clear();
+rock.RPC_Hit(0L, new HitData(), 0);
+Print("MineRock after unload, 1 hit", rock.Dropped);
+
+DropTable Table(params string[] items)
+{
+    return new DropTable { m_drops = items.Select(objectDB.GetItemPrefab).ToList() };
+}
+
+static void Print(string source, List<GameObject> drops)
+{
+    Console.WriteLine($"{source}: " + string.Join(", ", drops.GroupBy(drop => drop.name).Select(group => $"{group.Count()} {group.Key}")));
+}
