@@ -1,6 +1,7 @@
 /*
  * The host's part: fills ObjectDB, loads the plug-in as BepInEx does, then mines the stand-in
- * game's rocks and prints what each dropped. The first argument is the number of hits (100).
+ * game's rocks, destroys its obsidian veins and prints what each dropped. The first argument is
+ * the number of hits and veins (100).
  * Settings come from BepInEx/config/dalsalix.herecomesthevein.cfg under the working directory.
  */
 using System;
@@ -33,11 +34,29 @@ for (int i = 0; i < hits; i++)
     area.DamageArea(i, new HitData());
 }
 
+// Each vein is destroyed once; what it drops beyond its table's two Obsidian is its bonus.
+List<GameObject> veinDrops = new();
+List<int> bonuses = new();
+DropOnDestroyed other = new GameObject("Rock_4(Clone)").AddComponent<DropOnDestroyed>();
+other.m_dropWhenDestroyed = Table("Obsidian", "Stone");
+for (int i = 0; i < hits; i++)
+{
+    DropOnDestroyed vein = new GameObject("MineRock_Obsidian(Clone)").AddComponent<DropOnDestroyed>();
+    vein.m_dropWhenDestroyed = Table("Obsidian", "Obsidian");
+    vein.OnDestroyed();
+    veinDrops.AddRange(vein.Dropped);
+    bonuses.Add(vein.Dropped.Count - 2);
+    other.OnDestroyed();
+}
+
 // A table outside any rock, as other game code asks for drops.
 List<GameObject> outside = Table("CopperOre", "Stone").GetDropList();
 
 Print($"MineRock, {hits} hits", rock.Dropped);
 Print($"MineRock5, {hits} areas", area.Dropped);
+Print($"MineRock_Obsidian, {hits} veins", veinDrops);
+Console.WriteLine("Bonus IronOre per vein: " + string.Join(", ", bonuses.GroupBy(bonus => bonus).OrderBy(group => group.Key).Select(group => $"{group.Key} in {group.Count()} veins")));
+Print($"Rock_4, destroyed {hits} times", other.Dropped);
 Print("Table outside any rock", outside);
 
 UnityEngine.Object.Destroy(plugin);

@@ -64,11 +64,11 @@ public static class Random
     public static float value => System.Random.Shared.NextSingle();
 
     /// <summary>
-    /// The maximum is excluded; a maximum at or below the minimum gives the minimum, as in Unity.
+    /// The maximum is excluded; equal bounds give the minimum.
     /// </summary>
     public static int Range(int minInclusive, int maxExclusive)
     {
-        return maxExclusive <= minInclusive ? minInclusive : System.Random.Shared.Next(minInclusive, maxExclusive);
+        return System.Random.Shared.Next(minInclusive, maxExclusive);
     }
 }
 

@@ -123,11 +123,17 @@ public sealed class MiningTests
         _fixture.Set("General", "Enabled", false);
         _fixture.Set("Chances", "CopperToIronChance", 1f);
         _fixture.Set("Chances", "StoneToCoalChance", 1f);
+        _fixture.Set("Chances", "ObsidianToIronChance", 1f);
+        _fixture.Set("Chances", "ObsidianVeinBonusChance", 1f);
         MineRock rock = Rock("CopperOre", "Stone");
+        DropOnDestroyed vein = new GameObject("MineRock_Obsidian(Clone)").AddComponent<DropOnDestroyed>();
+        vein.m_dropWhenDestroyed = _fixture.Table("Obsidian");
 
         rock.RPC_Hit(0L, new HitData(), 0);
+        vein.OnDestroyed();
 
         Assert.Equal(new[] { "CopperOre", "Stone" }, PluginFixture.Names(rock.Dropped));
+        Assert.Equal(new[] { "Obsidian" }, PluginFixture.Names(vein.Dropped));
     }
 
     [Fact]
