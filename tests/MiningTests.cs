@@ -17,18 +17,11 @@ public sealed class MiningTests
         _fixture.Reset();
     }
 
-    private MineRock Rock(params string[] items)
-    {
-        MineRock rock = new GameObject("rock3_copper(Clone)").AddComponent<MineRock>();
-        rock.m_dropItems = _fixture.Table(items);
-        return rock;
-    }
-
     [Fact]
     public void HitConvertsTheRockDrops()
     {
         _fixture.Set("Chances", "CopperToIronChance", 1f);
-        MineRock rock = Rock("CopperOre", "Stone");
+        MineRock rock = _fixture.Rock("CopperOre", "Stone");
 
         rock.RPC_Hit(0L, new HitData(), 0);
 
@@ -51,7 +44,7 @@ public sealed class MiningTests
     public void UnloadedPluginChangesNoDrops()
     {
         _fixture.Set("Chances", "CopperToIronChance", 1f);
-        MineRock rock = Rock("CopperOre");
+        MineRock rock = _fixture.Rock("CopperOre");
 
         Object.Destroy(_fixture.Plugin);
         try
@@ -69,7 +62,7 @@ public sealed class MiningTests
     [Fact]
     public void ChanceOfZeroNeverReplaces()
     {
-        MineRock rock = Rock("CopperOre", "Stone");
+        MineRock rock = _fixture.Rock("CopperOre", "Stone");
 
         for (int i = 0; i < 50; i++)
         {
@@ -90,7 +83,7 @@ public sealed class MiningTests
         _fixture.Set("Chances", "StoneToSurtlingCoreChance", 1f / 3);
         _fixture.Set("Chances", "StoneToCoalChance", 1f / 3);
         _fixture.Set("Chances", "StoneToTinOreChance", 1f / 3);
-        MineRock rock = Rock("Stone");
+        MineRock rock = _fixture.Rock("Stone");
         for (int i = 0; i < 60; i++)
         {
             rock.RPC_Hit(0L, new HitData(), 0);
@@ -104,7 +97,7 @@ public sealed class MiningTests
         _fixture.Set("Chances", "StoneToSurtlingCoreChance", surtlingCore);
         _fixture.Set("Chances", "StoneToCoalChance", coal);
         _fixture.Set("Chances", "StoneToTinOreChance", tinOre);
-        MineRock rock = Rock("Stone");
+        MineRock rock = _fixture.Rock("Stone");
         rock.RPC_Hit(0L, new HitData(), 0);
         return Assert.Single(rock.Dropped).name;
     }
@@ -125,7 +118,7 @@ public sealed class MiningTests
         _fixture.Set("Chances", "StoneToCoalChance", 1f);
         _fixture.Set("Chances", "ObsidianToIronChance", 1f);
         _fixture.Set("Chances", "ObsidianVeinBonusChance", 1f);
-        MineRock rock = Rock("CopperOre", "Stone");
+        MineRock rock = _fixture.Rock("CopperOre", "Stone");
         DropOnDestroyed vein = new GameObject("MineRock_Obsidian(Clone)").AddComponent<DropOnDestroyed>();
         vein.m_dropWhenDestroyed = _fixture.Table("Obsidian");
 
@@ -144,7 +137,7 @@ public sealed class MiningTests
         typeof(HereComesTheVeinPlugin).GetField("_warnedMissingTinOre", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
         _fixture.Set("Chances", "StoneToTinOreChance", 1f);
         GameObject tinOre = _fixture.ObjectDB.GetItemPrefab("TinOre");
-        MineRock rock = Rock("Stone");
+        MineRock rock = _fixture.Rock("Stone");
 
         _fixture.ObjectDB.m_items.Remove(tinOre);
         string log;

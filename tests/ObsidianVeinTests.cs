@@ -55,8 +55,7 @@ public sealed class ObsidianVeinTests
     {
         _fixture.Set("Chances", "ObsidianVeinBonusChance", 1f);
         DropOnDestroyed vein = Destroy("MineRock_Obsidian(Clone)", "Obsidian");
-        MineRock rock = new GameObject("rock3_copper(Clone)").AddComponent<MineRock>();
-        rock.m_dropItems = _fixture.Table("Stone");
+        MineRock rock = _fixture.Rock("Stone");
 
         rock.RPC_Hit(0L, new HitData(), 0);
 

@@ -79,6 +79,13 @@ public sealed class PluginFixture
         return new DropTable { m_drops = items.Select(ObjectDB.GetItemPrefab).ToList() };
     }
 
+    public MineRock Rock(params string[] items)
+    {
+        MineRock rock = new GameObject("rock3_copper(Clone)").AddComponent<MineRock>();
+        rock.m_dropItems = Table(items);
+        return rock;
+    }
+
     public static string[] Names(List<GameObject> drops)
     {
         return drops.Select(drop => drop.name).ToArray();
