@@ -75,31 +75,26 @@ public sealed class MiningTests
     [Fact]
     public void OneStoneRollTriesSurtlingCoreThenCoalThenTinOre()
     {
-        Assert.Equal("SurtlingCore", MineStone(1f, 1f, 1f));
-        Assert.Equal("Coal", MineStone(0f, 1f, 1f));
-        Assert.Equal("TinOre", MineStone(0f, 0f, 1f));
+        Assert.Equal(new[] { "SurtlingCore" }, MineStone(1f, 1f, 1f, 1));
+        Assert.Equal(new[] { "Coal" }, MineStone(0f, 1f, 1f, 1));
+        Assert.Equal(new[] { "TinOre" }, MineStone(0f, 0f, 1f, 1));
 
         // The thresholds add up, so three thirds give each item and leave no Stone.
-        _fixture.Set("Chances", "StoneToSurtlingCoreChance", 1f / 3);
-        _fixture.Set("Chances", "StoneToCoalChance", 1f / 3);
-        _fixture.Set("Chances", "StoneToTinOreChance", 1f / 3);
-        MineRock rock = _fixture.Rock("Stone");
-        for (int i = 0; i < 60; i++)
-        {
-            rock.RPC_Hit(0L, new HitData(), 0);
-        }
-
-        Assert.Equal(new[] { "Coal", "SurtlingCore", "TinOre" }, PluginFixture.Names(rock.Dropped).Distinct().Order());
+        Assert.Equal(new[] { "Coal", "SurtlingCore", "TinOre" }, MineStone(1f / 3, 1f / 3, 1f / 3, 60).Distinct().Order());
     }
 
-    private string MineStone(float surtlingCore, float coal, float tinOre)
+    private string[] MineStone(float surtlingCore, float coal, float tinOre, int hits)
     {
         _fixture.Set("Chances", "StoneToSurtlingCoreChance", surtlingCore);
         _fixture.Set("Chances", "StoneToCoalChance", coal);
         _fixture.Set("Chances", "StoneToTinOreChance", tinOre);
         MineRock rock = _fixture.Rock("Stone");
-        rock.RPC_Hit(0L, new HitData(), 0);
-        return Assert.Single(rock.Dropped).name;
+        for (int i = 0; i < hits; i++)
+        {
+            rock.RPC_Hit(0L, new HitData(), 0);
+        }
+
+        return PluginFixture.Names(rock.Dropped);
     }
 
     [Fact]
